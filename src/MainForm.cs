@@ -162,7 +162,8 @@ namespace WelvoNex
             // Scale factor of the screen, e.g. 1.5 at 144 DPI. On a 1920×1040 working area that
             // gives 1280×693 in 96-DPI units, so the client size becomes 1193×693 and the minimum
             // size 900×560.
-            float dpiF = DeviceDpi / 96f;
+            float dpiF;
+            using (Graphics g = CreateGraphics()) dpiF = g.DpiX / 96f;
             int w = Math.Min(1193, (int)(wa.Width / dpiF));
             int h = Math.Min(770, (int)(wa.Height / dpiF));
             ClientSize = new Size(w, h);

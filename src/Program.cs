@@ -5,7 +5,7 @@
  * ParseResponse runs the same Crc16 over a reply minus its last two bytes and compares the result.
  * Frames and parsed values share no state, so these calls can be made in any order. Hex renders
  * frames as text, FcLabel gives display names for function codes, and HelpForm lays out controls
- * around a fixed text.
+ * around a fixed text. Program.Main starts the tool with MainForm.
  */
 using System;
 using System.Collections.Generic;
@@ -266,6 +266,18 @@ namespace WelvoNex
                 sb.Append(data[i].ToString("X2"));
             }
             return sb.ToString();
+        }
+    }
+
+    /// <summary>程序入口：创建主窗口并运行消息循环。</summary>
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainForm());
         }
     }
 
