@@ -73,14 +73,14 @@ namespace WelvoNex.Stubs
             {
                 if (addr >= Holding.Length) return Exception(slave, fc, 2);
                 Holding[addr] = n;
-                return ModbusCore.WithCrc(Take(req, 6));
+                return Echo(req);
             }
             if (fc == 16)
             {
                 if (n < 1 || addr + n > Holding.Length) return Exception(slave, fc, 2);
                 if (req.Length < 9 + 2 * n) return Exception(slave, fc, 3);
                 for (int i = 0; i < n; i++) Holding[addr + i] = (req[7 + 2 * i] << 8) | req[8 + 2 * i];
-                return ModbusCore.WithCrc(Take(req, 6));
+                return Echo(req);
             }
             int[] table = fc == 3 ? Holding : Input;
             if (n < 1 || addr + n > table.Length) return Exception(slave, fc, 2);
@@ -100,11 +100,9 @@ namespace WelvoNex.Stubs
             return ModbusCore.WithCrc(new byte[] { (byte)slave, (byte)(fc | 0x80), (byte)code });
         }
 
-        private static byte[] Take(byte[] data, int len)
+        private static byte[] Echo(byte[] req)
         {
-            var body = new byte[len];
-            Array.Copy(data, body, len);
-            return body;
+            return ModbusCore.WithCrc(new[] { req[0], req[1], req[2], req[3], req[4], req[5] });
         }
     }
 }
