@@ -141,6 +141,9 @@ namespace WelvoNex
             gridC.Columns["ch"].ReadOnly = true; gridC.Columns["za"].ReadOnly = true;
             gridC.Columns["zv"].ReadOnly = true; gridC.Columns["fa"].ReadOnly = true;
             gridC.Columns["fv"].ReadOnly = true;
+            // A header click must not sort the rows, since every handler takes the row index as
+            // the channel index.
+            foreach (DataGridViewColumn c in gridC.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
 
             gridC.DefaultCellStyle.BackColor = Color.White;
             gridC.Columns["ch"].DefaultCellStyle.Font = new Font("Microsoft YaHei", 9f, FontStyle.Bold);
@@ -172,8 +175,8 @@ namespace WelvoNex
 
         /// <summary>
         /// Adds exactly CH_COUNT rows in channel order, with '-' placeholders and empty new values,
-        /// then reads from the device. The write handlers rely on these rows never being added to
-        /// or removed, which the grid settings also prevent.
+        /// then reads from the device. The write handlers rely on these rows never being added to,
+        /// removed or sorted, which the grid settings also prevent.
         /// </summary>
         private void LoadInitial()
         {
@@ -238,7 +241,7 @@ namespace WelvoNex
         private void WriteSelected()
         {
             // CurrentRow is the row holding the focused cell. Its index is the channel index
-            // because rows are added in channel order and never removed.
+            // because rows are added in channel order and never removed or sorted.
             if (gridC.CurrentRow == null) { statusLbl.Text = "请先选中一行"; return; }
             var r = gridC.CurrentRow;
             int ch = r.Index;

@@ -239,6 +239,17 @@ namespace WelvoNex.Tests
 
                 Find<Button>(calib, "读取全部").PerformClick();
                 Assert.Equal("-9/6192 -9/2900 -3/6192 0/6192 -1/2843 0/6192", shown());
+
+                // A click on the channel header leaves each row on its own channel's registers.
+                typeof(DataGridView).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(grid, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0) });
+                var voltage = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[1].Value == "45");
+                voltage.Cells[3].Value = "-2";
+                grid.CurrentCell = voltage.Cells[0];
+                Find<Button>(calib, "写入选中行").PerformClick();
+                Assert.Contains("TX 01 06 00 2D FF FE", Log);
+                Find<Button>(calib, "读取全部").PerformClick();
+                Assert.Equal("-2", voltage.Cells[2].Value);
             }
         }
 
