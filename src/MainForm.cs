@@ -82,7 +82,8 @@ namespace WelvoNex
         /// </summary>
         private volatile bool running;
         /// <summary>
-        /// Set and cleared by HandleCmd on the communication thread and reset by Disconnect.
+        /// Set and cleared by HandleCmd on the communication thread, cleared when a poll read
+        /// throws, and reset by Disconnect.
         /// TogglePoll reads it on the UI thread to choose between queuing a stop and queuing a
         /// start.
         /// </summary>
@@ -618,7 +619,7 @@ namespace WelvoNex
                     catch (Exception ex)
                     {
                         AppendLog("轮询读取异常：" + ex.Message, C_RED);
-                        poll = null;
+                        poll = null; pollOn = false;
                         SetPollBtn(false);
                         // continue skips the nextPoll update below, which would read poll.Interval
                         // after poll has been set to null.
