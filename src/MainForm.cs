@@ -483,9 +483,9 @@ namespace WelvoNex
 
         private void Connect()
         {
-            // Rejects an empty selection and the placeholder added by RefreshPorts, whose text
+            // Rejects an empty port text and the placeholder added by RefreshPorts, whose text
             // contains the same two characters tested here.
-            if (cmbPort.SelectedItem == null || cmbPort.Text.Contains("串口"))
+            if (cmbPort.Text.Trim().Length == 0 || cmbPort.Text.Contains("串口"))
             {
                 MessageBox.Show(this, "请先选择有效的串口端口", "参数错误",
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
