@@ -126,6 +126,7 @@ namespace WelvoNex
         private List<int> currentValues = new List<int>();
         private bool currentIsCoil;
         private int currentStart;
+        private int currentFc = FC_READ_INPUT;
 
         // 03 辅助读取结果
         private List<int> auxValues = new List<int>();
@@ -705,6 +706,7 @@ namespace WelvoNex
                 // Ties list index to address: a read from 30 returning 10 values is shown as
                 // addresses 30 to 39.
                 currentStart = cmd.Start;
+                currentFc = cmd.Fc;
                 // UpdateGrid posts itself to the UI thread and reads currentValues when it runs,
                 // not at this point.
                 UpdateGrid();
@@ -1170,18 +1172,21 @@ namespace WelvoNex
             // Rebuilds the left grid from currentValues. Addresses without a name (10, 12 to 16,
             // 23 to 31, 43 to 45, and anything past 48) are skipped. HEX shows four hex digits.
             // SIGNED, or a Signed04 address, shows the value as signed 16-bit, so 65531 at address
-            // 35 appears as -5. Anything else is plain decimal.
+            // 35 appears as -5. Anything else is plain decimal. After a holding-register read, the
+            // names, signed addresses and value column title are the right grid's instead.
             if (grid.InvokeRequired) { grid.BeginInvoke((MethodInvoker)UpdateGrid); return; }
             grid.Rows.Clear();
+            bool isHolding = currentFc == FC_READ_HOLDING;
+            grid.Columns["value"].HeaderText = isHolding ? "03 保持寄存器" : "04 输入寄存器";
             if (currentValues.Count == 0) return;
             string fmt = (cmbFmt.SelectedItem == null) ? "DEC" : cmbFmt.SelectedItem.ToString();
             for (int i = 0; i < currentValues.Count; i++)
             {
                 int addr = currentStart + i;
-                string ch = ChanName(addr);
+                string ch = isHolding ? AuxName(addr) : ChanName(addr);
                 if (string.IsNullOrEmpty(ch)) continue;            // 保留/未使用地址不显示
                 int v = currentValues[i];
-                bool isSigned = Signed04.Contains(addr);
+                bool isSigned = (isHolding ? Signed03 : Signed04).Contains(addr);
                 string disp;
                 if (fmt == "HEX") disp = v.ToString("X4");
                 else if (fmt == "SIGNED" || isSigned) disp = ((short)v).ToString();   // 温度等有符号
