@@ -176,12 +176,12 @@ namespace WelvoNex
             Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
 
             // 顶部深绿色品牌栏
-            Panel header = new Panel { Dock = DockStyle.Top, Height = 48, BackColor = C_BLUE };
-            Label brand = new Label { Text = BRAND, ForeColor = Color.White, BackColor = C_BLUE,
+            Panel header = new Panel { Dock = DockStyle.Top, Height = 48, BackColor = C_BRAND };
+            Label brand = new Label { Text = BRAND, ForeColor = Color.White, BackColor = C_BRAND,
                 Font = new Font("Microsoft YaHei", 13f, FontStyle.Bold), AutoSize = true, Location = new Point(16, 10) };
-            Label sub = new Label { Text = "茎流传感器调试工具  " + VERSION, ForeColor = Color.FromArgb(200, 228, 192), BackColor = C_BLUE,
+            Label sub = new Label { Text = "茎流传感器调试工具  " + VERSION, ForeColor = Color.FromArgb(200, 228, 192), BackColor = C_BRAND,
                 Font = new Font("Microsoft YaHei", 10f), AutoSize = true, Location = new Point(16 + brand.PreferredWidth + 8, 13) };
-            statusLbl = new Label { Text = "● 未连接", ForeColor = Color.FromArgb(255, 179, 179), BackColor = C_BLUE,
+            statusLbl = new Label { Text = "● 未连接", ForeColor = Color.FromArgb(255, 179, 179), BackColor = C_BRAND,
                 Font = new Font("Microsoft YaHei", 10f, FontStyle.Bold), AutoSize = true,
                 Anchor = AnchorStyles.Top | AnchorStyles.Right };
             header.Controls.Add(brand); header.Controls.Add(sub); header.Controls.Add(statusLbl);
@@ -256,7 +256,7 @@ namespace WelvoNex
             cmbStop.SelectedItem = "1";
 
             btnConnect = new Button { Text = "连接设备", Left = 12, Top = 164, Width = 260, Height = 26,
-                BackColor = C_BLUE, ForeColor = Color.White, FlatStyle = FlatStyle.Flat,
+                BackColor = C_BRAND, ForeColor = Color.White, FlatStyle = FlatStyle.Flat,
                 Font = new Font("Microsoft YaHei", 9f, FontStyle.Bold) };
             btnConnect.FlatAppearance.BorderSize = 0;
             btnConnect.Click += (s, e) => ToggleConnect();
@@ -347,7 +347,7 @@ namespace WelvoNex
         {
             // 格式切换条（在 SplitContainer 上方）
             Panel top = new Panel { Dock = DockStyle.Top, Height = 36, BackColor = Color.FromArgb(234, 242, 232) };
-            Label fmtLbl = new Label { Text = "数据显示", ForeColor = C_BLUE, BackColor = top.BackColor,
+            Label fmtLbl = new Label { Text = "数据显示", ForeColor = C_BRAND, BackColor = top.BackColor,
                 Font = new Font("Microsoft YaHei", 9f, FontStyle.Bold), AutoSize = true, Location = new Point(10, 8) };
             Label fmtL = new Label { Text = "格式：", BackColor = top.BackColor, AutoSize = true, Location = new Point(140, 8) };
             cmbFmt = new ComboBox { Left = 188, Top = 5, Width = 90, DropDownStyle = ComboBoxStyle.DropDownList };
@@ -358,7 +358,7 @@ namespace WelvoNex
             cmbFmt.SelectedIndexChanged += (s, e) => { UpdateGrid(); UpdateGridAux(); };
 
             CheckBox chk3 = new CheckBox { Text = "同时读03保持寄存器", Left = 300, Top = 8, AutoSize = true,
-                BackColor = top.BackColor, ForeColor = C_BLUE, Font = new Font("Microsoft YaHei", 9f), Checked = true };
+                BackColor = top.BackColor, ForeColor = C_BRAND, Font = new Font("Microsoft YaHei", 9f), Checked = true };
             // Unchecking clears the right grid at once, and the communication thread skips the
             // holding-register read from its next exchange on. Checking it again leaves the grid
             // empty until the next read.
@@ -571,7 +571,7 @@ namespace WelvoNex
                 return;
             }
             btnConnect.Text = on ? "断开连接" : "连接设备";
-            btnConnect.BackColor = on ? C_RED : C_BLUE;
+            btnConnect.BackColor = on ? C_RED : C_BRAND;
             statusLbl.Text = on ? "● 已连接" : "● 未连接";
             statusLbl.ForeColor = on ? Color.FromArgb(172, 232, 164) : Color.FromArgb(255, 179, 179);
             btnPoll.Text = "开始轮询";
@@ -685,7 +685,7 @@ namespace WelvoNex
                 sp.DiscardInBuffer();
                 byte[] req = ModbusCore.BuildRead(cmd.Slave, cmd.Fc, cmd.Start, cmd.Qty);
                 sp.Write(req, 0, req.Length);
-                AppendLog("TX " + ModbusCore.Hex(req), C_BLUE);
+                AppendLog("TX " + ModbusCore.Hex(req), C_BRAND);
 
                 byte[] resp;
                 string rx;
@@ -725,7 +725,7 @@ namespace WelvoNex
                 sp.DiscardInBuffer();
                 byte[] req = ModbusCore.BuildRead(slave, FC_READ_HOLDING, AUX_START, AUX_QTY);
                 sp.Write(req, 0, req.Length);
-                AppendLog("TX " + ModbusCore.Hex(req), C_BLUE);
+                AppendLog("TX " + ModbusCore.Hex(req), C_BRAND);
 
                 byte[] resp; string rx;
                 if (!ReceiveFrame(slave, out resp, out rx))
@@ -768,7 +768,7 @@ namespace WelvoNex
                         return;
                 }
                 sp.Write(req, 0, req.Length);
-                AppendLog("TX " + ModbusCore.Hex(req), C_BLUE);
+                AppendLog("TX " + ModbusCore.Hex(req), C_BRAND);
 
                 byte[] resp;
                 string rx;
@@ -817,7 +817,7 @@ namespace WelvoNex
                     sp.DiscardInBuffer();
                     byte[] req = ModbusCore.BuildRead(slave, FC_READ_HOLDING, start, qty);
                     sp.Write(req, 0, req.Length);
-                    AppendLog("TX " + ModbusCore.Hex(req), C_BLUE);
+                    AppendLog("TX " + ModbusCore.Hex(req), C_BRAND);
 
                     byte[] resp; string rx;
                     if (!ReceiveFrame(slave, out resp, out rx)) { err = rx; return null; }
@@ -846,7 +846,7 @@ namespace WelvoNex
                     sp.DiscardInBuffer();
                     byte[] req = ModbusCore.BuildWriteReg(slave, addr, value);
                     sp.Write(req, 0, req.Length);
-                    AppendLog("TX " + ModbusCore.Hex(req), C_BLUE);
+                    AppendLog("TX " + ModbusCore.Hex(req), C_BRAND);
 
                     byte[] resp; string rx;
                     if (!ReceiveFrame(slave, out resp, out rx)) { err = rx; return false; }
@@ -1002,7 +1002,7 @@ namespace WelvoNex
         // ----------------------------------------------------------------
         // 品牌配色（深绿主色 + 绿色点缀，告警用红）
         // ----------------------------------------------------------------
-        private static readonly Color C_BLUE = Color.FromArgb(0x10, 0x66, 0x3A);   // #10663A 主色（深绿）
+        private static readonly Color C_BRAND = Color.FromArgb(0x10, 0x66, 0x3A);  // #10663A 主色（深绿）
         private static readonly Color C_GREEN = Color.FromArgb(0x3E, 0x84, 0x42);  // #3E8442 绿色点缀
         private static readonly Color C_RED = Color.FromArgb(0xC6, 0x28, 0x28);    // #C62828 告警/错误
         private static readonly Color C_TEAL = Color.FromArgb(0x00, 0x6E, 0x3C);   // #006E3C 成功日志
