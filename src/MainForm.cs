@@ -173,7 +173,7 @@ namespace WelvoNex
             StartPosition = FormStartPosition.CenterScreen;
             BackColor = Color.White;
             // Uses the icon of the running executable. The same Icon is handed to HelpForm later.
-            Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
+            Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
 
             // 顶部深绿色品牌栏
             Panel header = new Panel { Dock = DockStyle.Top, Height = 48, BackColor = C_BRAND };
@@ -422,7 +422,7 @@ namespace WelvoNex
             // Fixed 64×24 size and the parent's background, so every caption lines up at the same
             // height as the combo or text box beside it.
             Label lb = new Label { Text = text, Left = x, Top = y, AutoSize = false, Size = new Size(64, 24),
-                TextAlign = System.Drawing.ContentAlignment.MiddleLeft, BackColor = parent.BackColor,
+                TextAlign = ContentAlignment.MiddleLeft, BackColor = parent.BackColor,
                 Font = new Font("Microsoft YaHei", 9f) };
             parent.Controls.Add(lb);
         }
@@ -643,7 +643,6 @@ namespace WelvoNex
 
         private void HandleCmd(CommCmd cmd, ref CommCmd poll, ref DateTime next)
         {
-            Exception ex;
             // Read and write failures are only logged, and the loop carries on. A start replaces
             // any current poll and makes it due at once; a stop drops it.
             switch (cmd.Type)
@@ -652,11 +651,11 @@ namespace WelvoNex
                     // The holding-register read follows the requested read inside the same
                     // command, so one click gives two exchanges when the checkbox is on.
                     try { DoRead(cmd); if (auxOn) DoReadAux(cmd.Slave); }
-                    catch (Exception e) { ex = e; AppendLog("读取异常：" + ex.Message + "", C_RED); }
+                    catch (Exception ex) { AppendLog("读取异常：" + ex.Message, C_RED); }
                     break;
                 case 1: // 写
                     try { DoWrite(cmd); }
-                    catch (Exception e) { ex = e; AppendLog("写入异常：" + ex.Message + "", C_RED); }
+                    catch (Exception ex) { AppendLog("写入异常：" + ex.Message, C_RED); }
                     break;
                 case 2: // 开始轮询
                     poll = cmd; pollOn = true; next = DateTime.Now;
