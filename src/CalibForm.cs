@@ -250,7 +250,7 @@ namespace WelvoNex
 
             // An empty new-value cell means the register is left alone; a null cell value counts
             // as empty.
-            string znew = ((r.Cells[3].Value ?? "")).ToString().Trim();
+            string znew = (r.Cells[3].Value ?? "").ToString().Trim();
             if (znew.Length > 0)
             {
                 short z;
@@ -271,7 +271,7 @@ namespace WelvoNex
             // The full-scale step runs only after the zero step succeeded or was skipped, since
             // any zero failure returns first. A full-scale failure leaves an already written zero
             // in place.
-            string fnew = ((r.Cells[6].Value ?? "")).ToString().Trim();
+            string fnew = (r.Cells[6].Value ?? "").ToString().Trim();
             if (fnew.Length > 0)
             {
                 int f;
@@ -313,8 +313,8 @@ namespace WelvoNex
             {
                 var r = gridC.Rows[ch];
                 int za = BASE_ADDR + ch * 2, fa = za + 1;
-                string znew = ((r.Cells[3].Value ?? "")).ToString().Trim();
-                string fnew = ((r.Cells[6].Value ?? "")).ToString().Trim();
+                string znew = (r.Cells[3].Value ?? "").ToString().Trim();
+                string fnew = (r.Cells[6].Value ?? "").ToString().Trim();
                 if (znew.Length > 0)
                 {
                     short z;
