@@ -179,7 +179,7 @@ namespace WelvoNex
             Panel header = new Panel { Dock = DockStyle.Top, Height = 48, BackColor = C_BRAND };
             Label brand = new Label { Text = BRAND, ForeColor = Color.White, BackColor = C_BRAND,
                 Font = new Font("Microsoft YaHei", 13f, FontStyle.Bold), AutoSize = true, Location = new Point(16, 10) };
-            Label sub = new Label { Text = "茎流传感器调试工具  " + VERSION, ForeColor = Color.FromArgb(200, 228, 192), BackColor = C_BRAND,
+            Label sub = new Label { Text = APP_TITLE + "  " + VERSION, ForeColor = Color.FromArgb(200, 228, 192), BackColor = C_BRAND,
                 Font = new Font("Microsoft YaHei", 10f), AutoSize = true, Location = new Point(16 + brand.PreferredWidth + 8, 13) };
             statusLbl = new Label { Text = "● 未连接", ForeColor = Color.FromArgb(255, 179, 179), BackColor = C_BRAND,
                 Font = new Font("Microsoft YaHei", 10f, FontStyle.Bold), AutoSize = true,
@@ -890,7 +890,7 @@ namespace WelvoNex
                 bool isException = (b2 & 0x80) != 0;
                 bool isWrite = (b2 == FC_WRITE_COIL || b2 == FC_WRITE_REG ||
                                 b2 == FC_WRITE_MULTI_COILS || b2 == FC_WRITE_MULTI_REGS);
-                bool isNormalRead = (b2 >= 1 && b2 <= 4);
+                bool isNormalRead = (b2 >= FC_READ_COILS && b2 <= FC_READ_INPUT);
 
                 // Not a recognized response (noise) — skip and resync
                 if (!isException && !isWrite && !isNormalRead)
@@ -1054,7 +1054,7 @@ namespace WelvoNex
                 Msg("写地址无效");
                 return;
             }
-            int wfc = FcFromText(cmbWfc.Text, 0x06);
+            int wfc = FcFromText(cmbWfc.Text, FC_WRITE_REG);
 
             int[] values;
             string valsText = entWVal.Text.Trim();
@@ -1270,7 +1270,7 @@ namespace WelvoNex
         {
             // Length 47 matches AUX_QTY. Slots left null (3, 6 and 14 to 34) are hidden by
             // UpdateGridAux.
-            var a = new string[47];
+            var a = new string[AUX_QTY];
             a[0] = "参考参数"; a[1] = "串口1地址"; a[2] = "串口1波特率"; a[4] = "串口2地址"; a[5] = "串口2波特率";
             a[7] = "最大温差(0.0)";
             a[8] = "系数"; a[9] = "半径mm"; a[10] = "计算标志"; a[11] = "ADC配置字"; a[12] = "滤波系数";
