@@ -322,9 +322,9 @@ namespace WelvoNex
                     // full-scale new value is then neither checked nor written in this pass and
                     // stays in its cell.
                     if (!short.TryParse(znew, out z)) { lastErr = Names[ch] + " 零点新值无效"; continue; }
-                    string e2;
-                    if (!owner.CalibWriteReg(za, (ushort)z, out e2))
-                    { lastErr = Names[ch] + " 零点：" + e2; continue; }
+                    string err;
+                    if (!owner.CalibWriteReg(za, (ushort)z, out err))
+                    { lastErr = Names[ch] + " 零点：" + err; continue; }
                     r.Cells[2].Value = z.ToString();
                     r.Cells[3].Value = "";
                     cnt++;
@@ -334,9 +334,9 @@ namespace WelvoNex
                     int f;
                     if (!int.TryParse(fnew, out f) || f < 0 || f > 65535)
                     { lastErr = Names[ch] + " 满度新值无效"; continue; }
-                    string e2;
-                    if (!owner.CalibWriteReg(fa, f, out e2))
-                    { lastErr = Names[ch] + " 满度：" + e2; continue; }
+                    string err;
+                    if (!owner.CalibWriteReg(fa, f, out err))
+                    { lastErr = Names[ch] + " 满度：" + err; continue; }
                     r.Cells[5].Value = f.ToString();
                     r.Cells[6].Value = "";
                     cnt++;
