@@ -883,14 +883,14 @@ namespace WelvoNex
                 }
 
                 // 2) 读帧头：功能码（bit7=异常）
-                int b2 = sp.ReadByte();
-                if (b2 < 0) { err = "接收超时（帧头不完整）"; return false; }
+                int fc = sp.ReadByte();
+                if (fc < 0) { err = "接收超时（帧头不完整）"; return false; }
 
                 // Bit 7 set marks an exception reply, e.g. 0x83 for a refused function 3 read.
-                bool isException = (b2 & 0x80) != 0;
-                bool isWrite = (b2 == FC_WRITE_COIL || b2 == FC_WRITE_REG ||
-                                b2 == FC_WRITE_MULTI_COILS || b2 == FC_WRITE_MULTI_REGS);
-                bool isNormalRead = (b2 >= FC_READ_COILS && b2 <= FC_READ_INPUT);
+                bool isException = (fc & 0x80) != 0;
+                bool isWrite = (fc == FC_WRITE_COIL || fc == FC_WRITE_REG ||
+                                fc == FC_WRITE_MULTI_COILS || fc == FC_WRITE_MULTI_REGS);
+                bool isNormalRead = (fc >= FC_READ_COILS && fc <= FC_READ_INPUT);
 
                 // Not a recognized response (noise) — skip and resync
                 if (!isException && !isWrite && !isNormalRead)
@@ -905,7 +905,7 @@ namespace WelvoNex
                     // 异常帧：addr fc err crc(2) = 5 字节
                     raw = new byte[5];
                     raw[0] = (byte)addr;
-                    raw[1] = (byte)b2;
+                    raw[1] = (byte)fc;
                     for (int i = 2; i < 5; i++)
                     {
                         int b = sp.ReadByte();
@@ -920,7 +920,7 @@ namespace WelvoNex
                     // 写响应帧：addr fc 地址(2) 值/数量(2) crc(2) = 8 字节
                     raw = new byte[8];
                     raw[0] = (byte)addr;
-                    raw[1] = (byte)b2;
+                    raw[1] = (byte)fc;
                     for (int i = 2; i < 8; i++)
                     {
                         int b = sp.ReadByte();
@@ -936,7 +936,7 @@ namespace WelvoNex
 
                 raw = new byte[byteCount + 5];
                 raw[0] = (byte)addr;
-                raw[1] = (byte)b2;
+                raw[1] = (byte)fc;
                 raw[2] = (byte)byteCount;
                 for (int i = 3; i < byteCount + 5; i++)
                 {
